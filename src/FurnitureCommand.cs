@@ -287,6 +287,27 @@ namespace Ship_Layout_Restorer
             return f(p.x) + ", " + f(p.y) + ", " + f(p.z) + " | " + f(r.x) + ", " + f(r.y) + ", " + f(r.z);
         }
 
+        /// <summary>
+        /// Reads what Fmt writes and the presets hold: "x, y, z | rotX, rotY, rotZ" in invariant
+        /// culture, E notation included, so "1.00179122E-05" is read too. False when the text is not
+        /// of that form.
+        /// </summary>
+        internal static bool Parse(string v, out Vector3 p, out Vector3 r)
+        {
+            p = r = new Vector3();
+            string[] halves = v.Split('|');
+            if (halves.Length != 2) return false;
+            string[] a = halves[0].Split(','), b = halves[1].Split(',');
+            if (a.Length != 3 || b.Length != 3) return false;
+            float[] f = new float[6];
+            string[] all = a.Concat(b).ToArray();
+            for (int i = 0; i < 6; i++)
+                if (!float.TryParse(all[i].Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out f[i])) return false;
+            p = new Vector3(f[0], f[1], f[2]);
+            r = new Vector3(f[3], f[4], f[5]);
+            return true;
+        }
+
         // current layout of everything owned: "stored", "default" or a position
         internal static Dictionary<string, string> Snap()
         {
@@ -1144,6 +1165,26 @@ namespace Ship_Layout_Restorer
         static string Box(Vector3 mn, Vector3 mx, float[] d)
         {
             return "x " + F(mn.x - d[0]) + ".." + F(mx.x - d[0]) + "  y " + F(mn.y - d[1]) + ".." + F(mx.y - d[1]) + "  z " + F(mn.z - d[2]) + ".." + F(mx.z - d[2]) + "  (size " + F(mx.x - mn.x) + " x " + F(mx.y - mn.y) + " x " + F(mx.z - mn.z) + ")";
+        }
+
+        /// <summary>
+        /// Min and max over the bounds of every component of type t on g and its children, inactive
+        /// ones too. False when t is null, as when its assembly is absent, or none is found.
+        /// </summary>
+        static bool BoundsOf(GameObject g, Type t, out Vector3 mn, out Vector3 mx)
+        {
+            mn = mx = new Vector3();
+            if (t == null) return false;
+            bool any = false;
+            foreach (Component c in g.GetComponentsInChildren<Component>(true))
+            {
+                if (!t.IsInstanceOfType(c)) continue;
+                Bounds b = (Bounds)t.GetProperty("bounds").GetValue(c, null);
+                mn = any ? new Vector3(Math.Min(mn.x, b.min.x), Math.Min(mn.y, b.min.y), Math.Min(mn.z, b.min.z)) : b.min;
+                mx = any ? new Vector3(Math.Max(mx.x, b.max.x), Math.Max(mx.y, b.max.y), Math.Max(mx.z, b.max.z)) : b.max;
+                any = true;
+            }
+            return any;
         }
 
         /// <summary>

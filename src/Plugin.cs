@@ -606,7 +606,7 @@ namespace Ship_Layout_Restorer
             if (FurnitureCommand.LightsRefire && now - FurnitureCommand.LightsRefireAt >= 0)
             {
                 FurnitureCommand.LightsRefire = false;
-                FurnitureCommand.SendLights(false);
+                FurnitureCommand.SendLights(true);
             }
         }
 
