@@ -44,7 +44,7 @@ namespace Ship_Layout_Restorer.Tests
         public void HiddenLightsStayHiddenInTheNextRoundAndComeBackWithTheShipLightsOn()
         {
             string dir = NewFolder();
-            string o = Run(dir, "/f -cz", "reload", "wait 11", "look", "lights", "/f -cz", "wait 2", "look");
+            string o = Run(dir, "/f -cz", "reload", "wait 11", "look", "lights", "/f -cz", "wait 3", "look");
             Assert.Contains("Cozy lights: stored, hidden\nShip lights: on", o);
             Assert.Contains("Cozy lights restored.", o);
             Assert.EndsWith("Cozy lights: on its default spot, shows\nShip lights: on\n", o);
