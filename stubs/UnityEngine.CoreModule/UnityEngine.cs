@@ -68,11 +68,10 @@ namespace UnityEngine
             return All().FirstOrDefault(o => type.IsInstanceOfType(o) && Active(o));
         }
 
-        /// <summary>A GameObject leaves the scene with its children; a component leaves its GameObject.</summary>
+        /// <summary>A GameObject leaves the scene with its children.</summary>
         public static void Destroy(Object obj)
         {
-            GameObject g = obj as GameObject;
-            if (g == null) { Component c = (Component)obj; c.gameObject.components.Remove(c); return; }
+            GameObject g = (GameObject)obj;
             for (int i = g.transform.childCount - 1; i >= 0; i--) Destroy(g.transform.GetChild(i).gameObject);
             g.transform.parent = null;
             GameObject.Loaded.Remove(g);
