@@ -44,8 +44,12 @@ static class Program
             {
                 string[] w = line.Trim().Split(new[] { ' ' }, 2);
                 if (w[0] == "quit") break;
-                if (w[0] == "wait") waitUntil = clock.ElapsedMilliseconds + (long)(1000 * double.Parse(w[1], CultureInfo.InvariantCulture));
-                else try { Do(w[0], w.Length > 1 ? w[1] : ""); } catch (Exception e) { Console.WriteLine(e.Message); }
+                try
+                {
+                    if (w[0] == "wait") waitUntil = clock.ElapsedMilliseconds + (long)(1000 * double.Parse(w[1], CultureInfo.InvariantCulture));
+                    else Do(w[0], w.Length > 1 ? w[1] : "");
+                }
+                catch (Exception e) { Console.WriteLine(e.Message); }
             }
             else if (clock.ElapsedMilliseconds >= waitUntil && lines.IsCompleted) break;
             Engine.Frame();
