@@ -618,8 +618,9 @@ namespace Ship_Layout_Restorer
             try { MatWatch(now); } catch (Exception) { }
             try { CozyWatch(now); } catch (Exception) { }
             // Tick runs at most once per 700 ms. For example, with lastTick at 10000, Tick next
-            // runs at now = 10700 or later.
-            if (now - lastTick < 700) return;
+            // runs at now = 10700 or later. The difference is read unsigned, so the starting zero
+            // counts as long ago even while TickCount is negative.
+            if ((uint)(now - lastTick) < 700) return;
             lastTick = now;
             try { Tick(now); } catch (Exception) { }
         }
@@ -700,8 +701,9 @@ namespace Ship_Layout_Restorer
                 }
             }
 
-            // While CozyHidden is set, KeepCozyHidden runs about every 1.5 seconds.
-            if (FurnitureCommand.CozyHidden && now - cozyTick > 1500)
+            // While CozyHidden is set, KeepCozyHidden runs about every 1.5 seconds. As with
+            // lastTick, the difference is read unsigned.
+            if (FurnitureCommand.CozyHidden && (uint)(now - cozyTick) > 1500)
             {
                 cozyTick = now; FurnitureCommand.KeepCozyHidden();
             }
