@@ -751,7 +751,7 @@ namespace Ship_Layout_Restorer
             catch { return true; }
         }
 
-        static bool NetSpawned(Unity.Netcode.NetworkObject n)
+        static bool NetSpawned(NetworkObject n)
         {
             // Reads IsSpawned by reflection, and treats it as false when the property is missing.
             PropertyInfo p = n.GetType().GetProperty("IsSpawned");
@@ -762,7 +762,7 @@ namespace Ship_Layout_Restorer
         {
             // The network object is despawned before the GameObject is turned off. The false
             // argument asks Netcode not to destroy it, so ShowObj can spawn it again.
-            try { Unity.Netcode.NetworkObject net = g.GetComponent<Unity.Netcode.NetworkObject>(); if (net != null && NetSpawned(net)) Call(net, "Despawn", false); } catch { }
+            try { NetworkObject net = g.GetComponent<NetworkObject>(); if (net != null && NetSpawned(net)) Call(net, "Despawn", false); } catch { }
             g.SetActive(false);
         }
 
@@ -771,7 +771,7 @@ namespace Ship_Layout_Restorer
             // ShowObj is the reverse of HideObj: the object is activated first, then spawned on
             // the network if it is not already.
             g.SetActive(true);
-            try { Unity.Netcode.NetworkObject net = g.GetComponent<Unity.Netcode.NetworkObject>(); if (net != null && !NetSpawned(net)) Call(net, "Spawn", false); } catch { }
+            try { NetworkObject net = g.GetComponent<NetworkObject>(); if (net != null && !NetSpawned(net)) Call(net, "Spawn", false); } catch { }
         }
 
         /// <summary>
