@@ -428,7 +428,7 @@ namespace Ship_Layout_Restorer
             Dictionary<string, PlaceableShipObject> objs = Objs();
             Dictionary<string, int> ids = Ids();
             List<string> missing = new List<string>();
-            int n2 = 0;
+            int count = 0;
             // The loop goes over AllFurniture, not over the preset's keys, so preset entries for
             // other names are ignored. Items the preset does not mention get "" and stay where
             // they are.
@@ -437,7 +437,7 @@ namespace Ship_Layout_Restorer
                 string v;
                 if (!st.Data[n].TryGetValue(name, out v)) v = "";
                 int code = ApplyOne(name, v, ref objs, ids);
-                if (code == 1) n2++; else if (code == -1) missing.Add(name);
+                if (code == 1) count++; else if (code == -1) missing.Add(name);
             }
             // Cozy lights are reported missing first when the preset needs them and they are not
             // owned. If owned but currently removed, they are returned unless a return is already
@@ -445,10 +445,10 @@ namespace Ship_Layout_Restorer
             if (CozyRequired(st.Data[n]))
             {
                 if (!CozyOwned()) missing.Insert(0, "Cozy lights");
-                else if (CozyRemoved() && !CozyWaiting && SetCozy(false)) n2++;
+                else if (CozyRemoved() && !CozyWaiting && SetCozy(false)) count++;
             }
             LastMissing = missing;
-            String msg = "Restored " + n2 + " (" + st.Names[n] + ").";
+            string msg = "Restored " + count + " (" + st.Names[n] + ").";
             // At most five missing names are shown. With seven missing, the message lists five and
             // points to -m for the rest.
             if (missing.Count > 0) msg += " Missing " + missing.Count + ": " + string.Join(", ", missing.Take(5).ToArray()) + (missing.Count > 5 ? "... -m lists all" : "");
@@ -1061,7 +1061,7 @@ namespace Ship_Layout_Restorer
             Store st = Load();
 
             st.Backups[n.ToString()] = new Dictionary<string, string>(st.Data[n], StringComparer.OrdinalIgnoreCase);
-            int n2 = 0;
+            int count = 0;
             foreach (string name in AllFurniture)
             {
                 PlaceableShipObject po;
@@ -1071,14 +1071,14 @@ namespace Ship_Layout_Restorer
                 UnlockableItem u = U(po);
                 if (!Owned(u) || u.inStorage) continue;
                 st.Data[n][name] = u.hasBeenMoved ? Fmt(u.placedPosition, u.placedRotation) : "default";
-                n2++;
+                count++;
             }
             // Throwing here leaves the file unchanged, since Write has not run yet.
-            if (n2 == 0) throw new CommandException("Nothing placed to save.");
+            if (count == 0) throw new CommandException("Nothing placed to save.");
             // The preset records whether Cozy lights are owned, not whether they are showing.
             st.Data[n]["Cozy lights"] = CozyOwned() ? "bought" : "";
             try { Plugin.Write(st); } catch { throw new CommandException("Can't write presets."); }
-            Chat.Print("Saved " + n2 + " to " + n + ".");
+            Chat.Print("Saved " + count + " to " + n + ".");
         }
 
         // returns how many stores were queued.
@@ -1087,8 +1087,8 @@ namespace Ship_Layout_Restorer
             // KeepOnClear is a comma list with names trimmed and blanks dropped. Cupboard,
             // Terminal and Light switch are always kept.
             string[] keep = Plugin.KeepOnClear.Value.Split(',');
-            HashSet<string> k = new HashSet<string>(keep.Select(delegate (string s) { return s.Trim(); }).Where(delegate (string s) { return s.Length > 0; }), StringComparer.OrdinalIgnoreCase);
-            k.Add("Cupboard"); k.Add("Terminal"); k.Add("Light switch");
+            HashSet<string> kept = new HashSet<string>(keep.Select(delegate (string s) { return s.Trim(); }).Where(delegate (string s) { return s.Length > 0; }), StringComparer.OrdinalIgnoreCase);
+            kept.Add("Cupboard"); kept.Add("Terminal"); kept.Add("Light switch");
             // With StoreExtras on, the Welcome mat is made storable first so the loop below can
             // store it.
             if (Plugin.StoreExtras.Value) ForceStorable();
@@ -1097,14 +1097,14 @@ namespace Ship_Layout_Restorer
             foreach (KeyValuePair<string, PlaceableShipObject> kv in Objs())
             {
                 UnlockableItem u = U(kv.Value);
-                if (!Owned(u) || u.inStorage || !u.canBeStored || k.Contains(kv.Key)) continue;
+                if (!Owned(u) || u.inStorage || !u.canBeStored || kept.Contains(kv.Key)) continue;
                 // Each owned, not yet stored, storable item that is not kept is stored, and each
                 // one adds to the count.
                 StoreOne(kv.Value, u); n++;
             }
             // The lights are stored only when asked, with StoreExtras on, not kept, owned and
             // showing.
-            if (cozy && Plugin.StoreExtras.Value && !k.Contains("Cozy lights") && CozyOwned() && CozyShown()
+            if (cozy && Plugin.StoreExtras.Value && !kept.Contains("Cozy lights") && CozyOwned() && CozyShown()
                 && SetCozy(true))
                 n++;
             return n;
@@ -1389,7 +1389,7 @@ namespace Ship_Layout_Restorer
                 }
             }
             if (any) objs = Objs();
-            int n2 = 0;
+            int count = 0;
             foreach (object[] s in TrapSpec)
             {
                 string name = (string)s[0]; int id; PlaceableShipObject po;
@@ -1398,10 +1398,10 @@ namespace Ship_Layout_Restorer
                 // Each TrapSpec row holds a name, x offset, y, z offset and three rotation values.
                 // The result of Place is not checked.
                 Place(po, new Vector3(x + (float)s[1], (float)s[2], z + (float)s[3]), new Vector3((float)s[4], (float)s[5], (float)s[6]));
-                n2++;
+                count++;
             }
             // If nothing was placed, an error is shown, though UndoSnap has already been replaced.
-            if (n2 == 0) throw new CommandException("No furniture.");
+            if (count == 0) throw new CommandException("No furniture.");
             Chat.Print("Done.");
         }
     }
