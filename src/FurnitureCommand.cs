@@ -1356,10 +1356,9 @@ namespace Ship_Layout_Restorer
             a = a.TrimStart(':').Trim();
             int n;
             if (!int.TryParse(a, out n) || n < 1) throw new CommandException("Bad number.");
-            PlayerControllerB[] l = SOR.allPlayerScripts;
             // Players are counted from 1 in the game's list, skipping slots that are neither
             // controlled nor dead.
-            var players = l.Where(delegate (PlayerControllerB p) { return p.isPlayerControlled || p.isPlayerDead; }).ToList();
+            var players = SOR.allPlayerScripts.Where(delegate (PlayerControllerB p) { return p.isPlayerControlled || p.isPlayerDead; }).ToList();
             if (n > players.Count) throw new CommandException("No player.");
             PlayerControllerB who = players[n - 1];
             if (!who.isInHangarShipRoom) throw new CommandException("Not in ship.");
